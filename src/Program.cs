@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 class Program
 {
     static readonly string repoApi =
+        Environment.GetEnvironmentVariable("TGPROXY_REPO_API") ??
         "https://api.github.com/repos/example-owner/tg-ws-proxy/releases/latest";
 
     static readonly string appDir =
