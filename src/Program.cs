@@ -200,6 +200,12 @@ class Program
 
             File.Copy(tmp, exePath, true);
 
+            if (!OperatingSystem.IsWindows())
+                File.SetUnixFileMode(
+                exePath,
+                File.GetUnixFileMode(exePath) |
+                UnixFileMode.UserExecute);
+
             File.Delete(tmp);
 
             File.WriteAllText(versionFile, version);

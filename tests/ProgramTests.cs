@@ -50,6 +50,14 @@ public class ProgramTests : IDisposable
         return output;
     }
 
+    string[] ProxyLog(int lines)
+    {
+        string log = Path.Combine(AppDir, "proxy.log");
+        for (int i = 0; i < 50 && (!File.Exists(log) || File.ReadAllLines(log).Length < lines); i++)
+            Thread.Sleep(100);
+        return File.Exists(log) ? File.ReadAllLines(log) : [];
+    }
+
     [Fact]
     public void SecondCopyExitsWhileOneRuns()
     {
@@ -71,8 +79,10 @@ public class ProgramTests : IDisposable
         Assert.Contains(updater, File.ReadAllText(Path.Combine(work, "tgproxy-updater.url")));
         Assert.Equal(File.ReadAllBytes(asset), File.ReadAllBytes(Path.Combine(AppDir, "tg-ws-proxy.exe")));
         Assert.Equal("v1.0", File.ReadAllText(Path.Combine(AppDir, "version.txt")));
+        Assert.Equal(["v1.0"], ProxyLog(1));
 
         Assert.Contains("Update check not required", Run());
+        Assert.Equal(["v1.0", "v1.0"], ProxyLog(2));
     }
 
     [Fact]
