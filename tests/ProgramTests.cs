@@ -25,7 +25,12 @@ public class ProgramTests : IDisposable
         api = stub.StandardOutput.ReadLine()!;
     }
 
-    public void Dispose() => stub.Kill();
+    public void Dispose()
+    {
+        stub.Kill();
+        foreach (string folder in new[] { config, work, releases })
+            Directory.Delete(folder, true);
+    }
 
     static string Temp() => Directory.CreateTempSubdirectory().FullName;
 
