@@ -23,8 +23,9 @@ class Handler(BaseHTTPRequestHandler):
             assets = [{"name": name, "browser_download_url": base + name}
                       for name in sorted(os.listdir(os.path.join(root, tag)))]
             return self.reply(200, json.dumps({"tag_name": tag, "assets": assets}).encode())
-        if len(parts) == 3 and parts[0] == "download" and os.path.isfile(os.path.join(root, parts[1], parts[2])):
-            with open(os.path.join(root, parts[1], parts[2]), "rb") as f:
+        path = os.path.join(root, *parts[1:])
+        if len(parts) == 3 and parts[0] == "download" and os.path.isfile(path):
+            with open(path, "rb") as f:
                 return self.reply(200, f.read(), "application/octet-stream")
         self.reply(404, b'{"message": "Not Found"}')
 
