@@ -145,6 +145,11 @@ class Program
                 if (current == version)
                 {
                     Console.WriteLine("Already latest version");
+
+                    File.WriteAllText(
+                        lastCheckFile,
+                        DateTime.UtcNow.ToString());
+
                     return;
                 }
             }

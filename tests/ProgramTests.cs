@@ -98,6 +98,7 @@ public class ProgramTests : IDisposable
         File.WriteAllText(Path.Combine(AppDir, "version.txt"), "v2.0");
         Assert.Contains("Already latest version", Run());
         Assert.False(File.Exists(Path.Combine(AppDir, "tg-ws-proxy.exe")));
+        Assert.Contains("Update check not required", Run());
     }
 
     [Fact]
